@@ -56,8 +56,8 @@ namespace DRARIZO.UI
  
             // Decided by the slot's own status, not this control's Muted. Any other status,
             // including in progress, mutes. Units that are not online are skipped either way.
-            if (s.Muted == MuteStatus.Muted) { foreach (var p in s.Portables) if (p.SyncStatus == SyncStatus.Online) p.Unmute(); } // unmute all portables of slot
-            else foreach (var p in s.Portables) if(p.SyncStatus == SyncStatus.Online) p.Mute();
+            if (s.Muted == MuteStatus.Muted) { foreach (var p in s.Portables) if (p.SyncStatus == SyncStatus.Associated) p.Unmute(); } // unmute all portables of slot
+            else foreach (var p in s.Portables) if(p.SyncStatus == SyncStatus.Associated) p.Mute();
         }
     }
  

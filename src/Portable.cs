@@ -86,35 +86,35 @@ namespace DRARIZO.UI
                     Type = Slot.Type;
                     
                     // before we set anything let's make sure the portables are of the same version or it can be dangerous
-                    Stack.PrepareSendToUnit(this, MessageID.GetProtocolVersion /*2*/, new byte[0]);
+                    Stack.PrepareSendToUnit(this, MessageID.GetBatteryLevel /*2*/, new byte[0]);
                     Stack.SendAll();
                     
-                    Stack.PrepareSendToUnit(this, MessageID.QueryIfTXCanMute /*25*/, new byte[0]);
+                    Stack.PrepareSendToUnit(this, MessageID.GetMuteStatus /*25*/, new byte[0]);
                     Stack.SendAll();
 
                     if (_Type == SlotType.RX)
                     {
-                        Stack.PrepareSendToUnit(this, MessageID.MeasureAudioLevel /*8*/, new byte[0]);
+                        Stack.PrepareSendToUnit(this, MessageID.GetTransmissionQuality /*8*/, new byte[0]);
                         Stack.SendAll();
                     }
                     else
                     {
-                        Stack.PrepareSendToSlot(this.Slot, MessageID.MeasureAudioLevel /*8*/, new byte[0]);
+                        Stack.PrepareSendToSlot(this.Slot, MessageID.GetTransmissionQuality /*8*/, new byte[0]);
                         Stack.SendAll();
                     }
 
                     // Get gain for both RX & TX
-                    Stack.PrepareSendToUnit(this, MessageID.GetGain /*142*/, new byte[0]);
+                    Stack.PrepareSendToUnit(this, MessageID.GetMuteButtonGuardStatus /*142*/, new byte[0]);
                     Stack.SendAll();
 
                     if (_Type == SlotType.TX)
                     {
                         if (ForceQueryTXPortableInfo)
                         {
-                            Stack.PrepareSendToUnit(this, MessageID.FetchPortableComponentInformation /*19*/, new byte[0]);
+                            Stack.PrepareSendToUnit(this, MessageID.GetGainStatus /*19*/, new byte[0]);
                             Stack.SendAll();
 
-                            Stack.PrepareSendToUnit(this, MessageID.FetchTXPortableInformation /*87*/, new byte[0]);
+                            Stack.PrepareSendToUnit(this, MessageID.GetPhantomPowerStatus /*87*/, new byte[0]);
                             Stack.SendAll();
 
                             ForceQueryTXPortableInfo = false;
@@ -122,7 +122,7 @@ namespace DRARIZO.UI
                     }
                     if (DebugView)
                     {
-                        Stack.PrepareSendToUnit(this, MessageID.DataCommunication /*62*/, new byte[0]);
+                        Stack.PrepareSendToUnit(this, MessageID.GetVersion /*62*/, new byte[0]);
                         Stack.SendAll();
                     }
 
@@ -307,16 +307,16 @@ namespace DRARIZO.UI
             // RX asks the unit and TX asks the slot. With any other type nothing is prepared, but
             // SendAll is still called.
             if (Type == SlotType.RX)
-                Stack.PrepareSendToUnit(this, MessageID.GetChannelTransmissionInfo /*140*/, new byte[0]);
+                Stack.PrepareSendToUnit(this, MessageID.GetActualTxQuality /*140*/, new byte[0]);
             else if (Type == SlotType.TX)
-                Stack.PrepareSendToSlot(Slot, MessageID.GetChannelTransmissionInfo /*140*/, new byte[0]);
+                Stack.PrepareSendToSlot(Slot, MessageID.GetActualTxQuality /*140*/, new byte[0]);
         
             Stack.SendAll();
         }
 
         public void GetActualBatteryLevel()
         {
-            Stack.PrepareSendToUnit(this, MessageID.GetBatteryInfo /*145*/, new byte[0]);
+            Stack.PrepareSendToUnit(this, MessageID.GetActualBatteryLevel /*145*/, new byte[0]);
             Stack.SendAll();
         }
 
@@ -326,7 +326,7 @@ namespace DRARIZO.UI
             // BitConverter uses machine byte order. On little-endian hardware an offset of 1
             // becomes {0x01, 0x00}.
             byte[] offsetBytes = BitConverter.GetBytes(offset);
-            Stack.PrepareSendToUnit(this, MessageID.SetAudioDSPTempOffset /*136*/, offsetBytes);
+            Stack.PrepareSendToUnit(this, MessageID.SetTemperatureOffset /*136*/, offsetBytes);
             Stack.SendAll();
         }
 
@@ -334,10 +334,10 @@ namespace DRARIZO.UI
         {
             // Both messages are queued in this order and go out with a single SendAll, so the
             // association probe follows the unassociation.
-            Stack.PrepareSendToUnit(TRX.SubUnitNr, Slot.Nr, UnitNr, MessageID.UnassociatePortable /*55*/, new byte[0]);
+            Stack.PrepareSendToUnit(TRX.SubUnitNr, Slot.Nr, UnitNr, MessageID.DeassociationRequest /*55*/, new byte[0]);
 
             // perform a check immediately after
-            Stack.PrepareSendToUnit(TRX.SubUnitNr, Slot.Nr, UnitNr, MessageID.QueryIfAssociationIsPossible /*35*/, new byte[0]);
+            Stack.PrepareSendToUnit(TRX.SubUnitNr, Slot.Nr, UnitNr, MessageID.GetSyncStatus /*35*/, new byte[0]);
             Stack.SendAll();
         }
 
@@ -345,34 +345,34 @@ namespace DRARIZO.UI
         {
             // A TX slot is muted at the slot. Otherwise the unit itself is asked.
             if (Slot.Type == SlotType.TX)
-                Stack.PrepareSendToSlot(Slot, MessageID.SetTXMute /*26*/, new byte[0]);
+                Stack.PrepareSendToSlot(Slot, MessageID.MuteRequest /*26*/, new byte[0]);
             else
-                Stack.PrepareSendToUnit(this, MessageID.SetTXMute /*26*/, new byte[0]);
+                Stack.PrepareSendToUnit(this, MessageID.MuteRequest /*26*/, new byte[0]);
             
             Stack.SendAll();
         }
 
         public void Unmute()
         {
-            Stack.PrepareSendToUnit(this, MessageID.UnsetTXMute /*27*/, new byte[0]); // must send to each one
+            Stack.PrepareSendToUnit(this, MessageID.UnmuteRequest /*27*/, new byte[0]); // must send to each one
             Stack.SendAll();
         }
 
         public void SetMuteGuard()
         {
-            Stack.PrepareSendToUnit(this, MessageID.SetMuteGuard /*143*/, new byte[0]);
+            Stack.PrepareSendToUnit(this, MessageID.SetMuteButtonGuard /*143*/, new byte[0]);
             Stack.SendAll();
         }
 
         public void ReleaseMuteGuard()
         {
-            Stack.PrepareSendToUnit(this, MessageID.ReleaseMuteGuard /*148*/, new byte[0]);
+            Stack.PrepareSendToUnit(this, MessageID.ReleaseMuteButtonGuard /*148*/, new byte[0]);
             Stack.SendAll();
         }
 
         public void ShowChannelAssociation()
         {
-            Stack.PrepareSendToUnit(this, MessageID.ShowChannelAssociationStatus /*86*/, new byte[0]);
+            Stack.PrepareSendToUnit(this, MessageID.ShowChannelAssociation /*86*/, new byte[0]);
             Stack.SendAll();
         }
 

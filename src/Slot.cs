@@ -125,10 +125,10 @@ namespace DRARIZO.UI
                    {
                        if (Portables[0].SyncStatus == DRARIZO.UI.SyncStatus.Associated)
                        {
-                           Stack.PrepareSendToUnit(Portables[0], MessageID.FetchPortableComponentInformation /*19*/, new byte[0]);
+                           Stack.PrepareSendToUnit(Portables[0], MessageID.GetGainStatus /*19*/, new byte[0]);
                            Stack.SendAll();
                         
-                           Stack.PrepareSendToUnit(Portables[0], MessageID.FetchTXPortableInformation /*87*/, new byte[0]);
+                           Stack.PrepareSendToUnit(Portables[0], MessageID.GetPhantomPowerStatus /*87*/, new byte[0]);
                            Stack.SendAll();
                        }
                        else // Then we must look for it!
@@ -136,14 +136,14 @@ namespace DRARIZO.UI
                            // The flag is consumed in Portable.SyncStatus once this portable
                            // reports Associated while typed TX.
                            Portables[0].ForceQueryTXPortableInfo = true; // the slot will remember and fetch this data if the portable turns up
-                           Stack.PrepareSendToUnit(Portables[0].TRX.SubUnitNr, Portables[0].Slot.Nr, Portables[0].UnitNr, MessageID.QueryIfAssociationIsPossible /*35*/, new byte[0]);
+                           Stack.PrepareSendToUnit(Portables[0].TRX.SubUnitNr, Portables[0].Slot.Nr, Portables[0].UnitNr, MessageID.GetSyncStatus /*35*/, new byte[0]);
                            Stack.SendAll();
                        }
                    }
                    else
                        foreach (Portable k in Portables)
                        {
-                           Stack.PrepareSendToUnit(k.TRX.SubUnitNr, k.Slot.Nr, k.UnitNr, MessageID.QueryIfAssociationIsPossible /*35*/, new byte[0]);
+                           Stack.PrepareSendToUnit(k.TRX.SubUnitNr, k.Slot.Nr, k.UnitNr, MessageID.GetSyncStatus /*35*/, new byte[0]);
                            Stack.SendAll();
                        }
 
@@ -419,7 +419,7 @@ namespace DRARIZO.UI
 
             if (p.Count > 1)
             {
-                Stack.PrepareSendToSlot(this, MessageID.ShowChannelAssociationStatus /*86*/, new byte[0]);
+                Stack.PrepareSendToSlot(this, MessageID.ShowChannelAssociation /*86*/, new byte[0]);
                 Stack.SendAll();
             }
 
@@ -464,14 +464,14 @@ namespace DRARIZO.UI
             if (Type != SlotType.TX) return;
             if (Portables[0].SyncStatus != DRARIZO.UI.SyncStatus.Associated) return; // then there's nothing to be read from TRX
 
-            Stack.PrepareSendToSlot(this, MessageID.GetMeteringData /*6*/, new byte[0]);
+            Stack.PrepareSendToSlot(this, MessageID.GetMeteringValue /*6*/, new byte[0]);
             Stack.SendAll();
         }
 
         public void Link()
         {
             // The payload is this slot's Nr followed by the fixed byte 0xCC.
-            Stack.PrepareSendToSlot(this, MessageID.RebindPortables /*52*/, new byte[] { (byte)Nr, 0xCC });
+            Stack.PrepareSendToSlot(this, MessageID.SyncRequest /*52*/, new byte[] { (byte)Nr, 0xCC });
             Stack.SendAll();
         }
 
@@ -492,7 +492,7 @@ namespace DRARIZO.UI
             {
                 // Addressed to slot 5 of the TRX with this slot's Nr as payload. RXMux is not
                 // changed here.
-                Stack.PrepareSendToSlot(TRX, 5, MessageID.CopyAudioChannelDataSetup /*154*/, new byte[]{ (byte)Nr });
+                Stack.PrepareSendToSlot(TRX, 5, MessageID.DemuxAudioSlot /*154*/, new byte[]{ (byte)Nr });
                 Stack.SendAll();
             }
             else // we must query the slot this is muxed to and demux all slots muxed to this particular slot
@@ -509,7 +509,7 @@ namespace DRARIZO.UI
         /// </summary>
         public void MuxTo(int destSlotNr)
         {
-            Stack.PrepareSendToSlot(TRX, 5, MessageID.CopyAudioChannelData /*153*/, new byte[] { (byte)Nr, (byte)destSlotNr });
+            Stack.PrepareSendToSlot(TRX, 5, MessageID.MuxAudioSlots /*153*/, new byte[] { (byte)Nr, (byte)destSlotNr });
             Stack.SendAll();
         }
 

@@ -119,10 +119,10 @@ namespace DRARIZO.UI
 				// portables are switched. Unsynced ones keep their state.
 				if(slot.Muted != MuteStatus.Muted) {
 					foreach(var portable in slot.Portables)
-						if(portable.SyncStatus == SyncStatus.Synced) portable.Mute();
+						if(portable.SyncStatus == SyncStatus.Associated) portable.Mute();
 				} else {
 					foreach(var portable in slot.Portables)
-						if(portable.SyncStatus == SyncStatus.Synced) portable.Unmute();
+						if(portable.SyncStatus == SyncStatus.Associated) portable.Unmute();
 				}
 			}
 		}
@@ -345,18 +345,18 @@ namespace DRARIZO.UI
 			if(slot != null) {
 				if(slot.Muted != MuteStatus.Muted) {
 					foreach(var eacP in slot.Portables) {
-						if(eacP.SyncStatus == SyncStatus.Synced)
+						if(eacP.SyncStatus == SyncStatus.Associated)
 							eacP.Mute();
 					}
 				} else {
 					foreach(var eacP in slot.Portables) {
-						if(eacP.SyncStatus == SyncStatus.Synced)
+						if(eacP.SyncStatus == SyncStatus.Associated)
 							eacP.Unmute();
 					}
 				}
 			}
 
-				if(portable != null && portable.SyncStatus == SyncStatus.Synced) {
+				if(portable != null && portable.SyncStatus == SyncStatus.Associated) {
 					if(portable.Muted != MuteStatus.Muted)
 						portable.Mute();
 					else

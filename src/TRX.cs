@@ -354,7 +354,7 @@ namespace DRARIZO.UI
 
         public void QueryAllInformation()
         {
-            Stack.PrepareSendToTRX(this, MessageID.GetWlanVersion, new byte[] { 0x00 });
+            Stack.PrepareSendToTRX(this, MessageID.GetVersion, new byte[] { 0x00 });
             Stack.SendAll();
 
             Stack.PrepareSendToTRX(this, MessageID.GetWirelessChannel, new byte[] { });
@@ -363,7 +363,7 @@ namespace DRARIZO.UI
             Stack.PrepareSendToSlot(this, 5, MessageID.GetVersion, new byte[] {});
             Stack.SendAll();
 
-            Stack.PrepareSendToSlot(this, 6, MessageID.VersionRequested, new byte[] { });
+            Stack.PrepareSendToSlot(this, 6, MessageID.GetHMIVersion, new byte[] { });
             Stack.SendAll();
 
             Stack.PrepareSendToTRX(this, MessageID.GetTxPower, new byte[] { });
@@ -653,7 +653,7 @@ namespace DRARIZO.UI
             // Cleared before sending, so only a response to this fragment can mark it successful.
             FrameSendSuccessfully = false;
             
-            Stack.PrepareSendToUnit(slotId, unitId, 0, MessageID.DSPFirmwareData, data);
+            Stack.PrepareSendToUnit(slotId, unitId, 0, MessageID.DownloadFirmware, data);
             Stack.SendAll();
 
             return FirmwareDownloadState.Downloading;

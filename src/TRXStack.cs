@@ -69,7 +69,7 @@ namespace DRARIZO.UI
 				if (SlotNr < 5) slot = TRX[0].Slots[SlotNr - 1];
 				else slot = TRX[1].Slots[SlotNr - 1 - 4];
 
-				if (slot.Type == SlotType.TX && slot.Portables[0].SyncStatus == SyncStatus.Synced) slot.GetMeteringValue();
+				if (slot.Type == SlotType.TX && slot.Portables[0].SyncStatus == SyncStatus.Associated) slot.GetMeteringValue();
 			}
 			catch { }
 
