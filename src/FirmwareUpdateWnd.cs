@@ -610,11 +610,9 @@ namespace DRARIZO.UI
                 bool lastFragment = bytesSend + fragmentLength == firmware.Length;
                 if (lastFragment)
                     fragmentNr = -1;
-                // Order matters here. The int number fills bytes 0-3, the length then overwrites
-                // bytes 2-5, and the data copy overwrites from byte 4. That leaves the number in
-                // bytes 0-1 and the length in bytes 2-3.
-                BitConverter.GetBytes(fragmentNr).CopyTo(buff, 0);
-                BitConverter.GetBytes(fragmentLength).CopyTo(buff, 2);
+                // Layout: fragment number (2 bytes), length (2 bytes), then the payload.
+                BitConverter.GetBytes((short)fragmentNr).CopyTo(buff, 0);
+                BitConverter.GetBytes((short)fragmentLength).CopyTo(buff, 2);
                 Array.Copy(firmware, bytesSend, buff, 4, fragmentLength);
 
                 bool sendSucessful = PortableStack.DownloadFWChunck(portable.Port, buff, destination);
