@@ -492,6 +492,7 @@ namespace DRARIZO.UI
             FirmwareBytesSend = 0;
             FirmwareFragmentNr = 0;
             FirmwareFragmentLength = 0;
+            FirmwareFragmentRetryCount = 0;
 
             FrameSendSuccessfully = false;
             FlashedSuccessfully = false;
