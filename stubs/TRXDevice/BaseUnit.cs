@@ -295,19 +295,29 @@ namespace DRARIZO.Stubs
         }
 
         /// <summary>
-        /// One message a datagram: [1..2] the length less 3, [3..4] the payload's length + 1,
-        /// [5] sub-unit and slot, [6] unit, [7] id, then the payload.
+        /// A message as the program reads it, also on a serial port: [1..2] the length less 3,
+        /// [3..4] the payload's length + 1, [5] sub-unit and slot (or address), [6] unit, [7] id,
+        /// then the payload.
         /// </summary>
-        void Send(IPEndPoint to, int subUnit, int slot, int unit, MessageID id, params byte[] payload)
+        internal static byte[] Message(int subUnitAndSlot, int unit, MessageID id, byte[] payload)
         {
             var data = new byte[8 + payload.Length];
             data[0] = 0x8d;
             BitConverter.GetBytes((short)(data.Length - 3)).CopyTo(data, 1);
             BitConverter.GetBytes((short)(payload.Length + 1)).CopyTo(data, 3);
-            data[5] = (byte)(subUnit << 4 | slot);
+            data[5] = (byte)subUnitAndSlot;
             data[6] = (byte)unit;
             data[7] = (byte)id;
             payload.CopyTo(data, 8);
+            return data;
+        }
+
+        /// <summary>
+        /// One message a datagram.
+        /// </summary>
+        void Send(IPEndPoint to, int subUnit, int slot, int unit, MessageID id, params byte[] payload)
+        {
+            var data = Message(subUnit << 4 | slot, unit, id, payload);
             Client.Send(data, data.Length, to);
             Console.WriteLine("-> {0,-30} {1}/{2}/{3} {4}", id, subUnit, slot, unit, BitConverter.ToString(payload));
         }

@@ -70,13 +70,7 @@ namespace DRARIZO.Stubs
 
         void Reply(int address, MessageID id, params byte[] payload)
         {
-            var data = new byte[8 + payload.Length];
-            data[0] = 0x8d;
-            BitConverter.GetBytes((short)(data.Length - 3)).CopyTo(data, 1);
-            BitConverter.GetBytes((short)(payload.Length + 1)).CopyTo(data, 3);
-            data[5] = (byte)address;
-            data[7] = (byte)id;
-            payload.CopyTo(data, 8);
+            var data = BaseUnit.Message(address, 0, id, payload);
             Port.Write(data, 0, data.Length);
             Console.WriteLine("-> {0,-30} {1}", id, BitConverter.ToString(payload));
         }
