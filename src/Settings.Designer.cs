@@ -60,5 +60,17 @@ namespace DRARIZO.UI {
                 this["ShowBrateraNames"] = value;
             }
         }
+
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("192.168.1.2")]
+        public string DefaultIPAddress {
+            get {
+                return ((string)(this["DefaultIPAddress"]));
+            }
+            set {
+                this["DefaultIPAddress"] = value;
+            }
+        }
     }
 }

@@ -105,9 +105,9 @@ namespace DRARIZO.UI
 		{
 			PrepareSendToSCU(0, MessageID.RestoreDefaults);
 			SendAll();
-			// The unit is then addressed at this fixed address, and the cleared state below forces
-			// a fresh handshake there.
-			EndPoint = new IPEndPoint(IPAddress.Parse("192.168.1.2"), 50116);
+			// The unit is then addressed at its default address (setting DefaultIPAddress), and the
+			// cleared state below forces a fresh handshake there.
+			EndPoint = new IPEndPoint(IPAddress.Parse(Settings.Default.DefaultIPAddress), 50116);
 			OnPropertyChanged("Address");
 
 			ConnectedOnce = false;

@@ -136,25 +136,23 @@ namespace DRARIZO.Tests
         }
 
         [Fact]
-        public void FactoryReset_RestoresDefaultsClearsNamesAndDisconnects()
+        public void FactoryReset_RestoresDefaultsClearsNames_ThenHandshakesAtTheDefaultAddress()
         {
+            Settings.Default.DefaultIPAddress = "127.0.0.1";
             var stack = Unit.NewStack();
             stack.TRX[1].Slots[3].Name = "Stage";
             stack.IsConnected = true;
-            try
-            {
-                stack.FactoryReset();
-            }
-            finally
-            {
-                // The stack now targets the unit's default LAN address: nothing may be sent there.
-                Unit.Adapter.RemoveTRX(stack);
-            }
+
+            stack.FactoryReset();
 
             var f = Unit.Sent(1).Single();
             Assert.Equal((MessageID.RestoreDefaults, 0, 0), (f.Id, f.SubUnit, f.Slot));
             Assert.Equal("", stack.TRX[1].Slots[3].Name);
             Assert.False(stack.IsConnected);
+
+            // as MainWindow's timer does
+            stack.CheckConnection();
+            Assert.Equal(MessageID.ReadyIndication, Unit.Sent(1).Single().Id);
         }
 
         [Theory]
