@@ -18,13 +18,16 @@ namespace DRARIZO.Tests
             var stack = Unit.NewStack();
             Unit.Responder = (f) => f.Id == MessageID.ReadyIndication ? Unit.Reply(f.SubUnit, 0, 0, MessageID.ReadyConfirmation) : null;
 
-            stack.CheckConnection();
+            // as MainWindow's timer does, until the unit answers within the 500 ms; each try
+            // that gets no answer in time sends one ready indication.
+            int tries = 0;
+            while (!stack.IsConnected && tries++ < 5) stack.CheckConnection();
             Assert.True(stack.IsConnected);
 
             Unit.Pump(() => stack.TRX[0].IsConnected && stack.TRX[1].IsConnected);
             Assert.True(stack.TRX[0].IsConnected && stack.TRX[1].IsConnected);
 
-            var sent = Unit.Sent(33);
+            var sent = Unit.Sent(32 + tries).Skip(tries - 1).ToList();
             Assert.Equal(new[] { MessageID.ReadyIndication, MessageID.GetZone, MessageID.GetVersion, MessageID.ReadyIndication, MessageID.ReadyIndication },
                          sent.Take(5).Select((f) => f.Id));
             Assert.Equal(new[] { 0, 0, 0, 1, 2 }, sent.Take(5).Select((f) => f.SubUnit));
