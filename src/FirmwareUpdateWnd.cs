@@ -526,7 +526,9 @@ namespace DRARIZO.UI
                 #endregion
 
                 MessageBox.Show("Firmware update complete.\nDisconnect all portables and restart XIRIUM TRX.");
-                this.Close();
+                // Closed once the finally below has enabled the window again: Closing refuses it
+                // while disabled, and stops the timer the finally restarts.
+                Dispatcher.BeginInvoke(new Action(this.Close));
             }
             catch (Exception ex)
             {
