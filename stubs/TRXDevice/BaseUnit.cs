@@ -183,6 +183,8 @@ namespace DRARIZO.Stubs
                     break;
                 case MessageID.SyncRequest:
                     if (slot == null) break;
+                    // The SCU tells the linked slot's type first (SCU slot 1-8, as GetSlotType answers).
+                    Send(to, 0, (subUnit - 1) * 4 + slotNr, 0, MessageID.SlotTypeIndication, (byte)slot.Type);
                     var first = slot.Portables[0];
                     first.Sync = SyncStatus.Associated;
                     SendSync(to, first.SubUnit, first.Slot, first.UnitNr, first.Sync);
