@@ -28,6 +28,7 @@ namespace DRARIZO.UI
         private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             MessageBox.Show(e.Exception.Message + "\n" + e.Exception.StackTrace, "Unhandled Exception", MessageBoxButton.OK, MessageBoxImage.Warning);
+            e.Handled = true;
         }
 
 
@@ -78,7 +79,7 @@ namespace DRARIZO.UI
             Thread.Sleep(100);
 
             byte[] read = new byte[1024];
-            int readLen = port.Read(read, 0, port.BytesToRead);
+            int readLen = port.Read(read, 0, Math.Min(port.BytesToRead, read.Length));
             
 
             switch ((MessageID)read[7] )

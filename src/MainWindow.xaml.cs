@@ -15,8 +15,8 @@ namespace DRARIZO.UI
         {
             InitializeComponent();
 
-            // BeginInvoke: UDPAdapter.OnReceive holds the client's lock while it dispatches, and
-            // the handlers send under that lock, so a blocking Invoke deadlocks.
+            // BeginInvoke queues each received message for the UI thread, so the receive thread
+            // reads on at once.
             Adapter = new UDPAdapter(Settings.Default.ThrottleIntervall, Dispatcher.BeginInvoke);
             foreach (var text in (Settings.Default.TRX ?? "").Split(';'))
             {

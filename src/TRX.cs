@@ -412,7 +412,7 @@ namespace DRARIZO.UI
                 Stack.SendAll();
                 Stack.PrepareSendToUnit(2, 4, 64, MessageID.GetSyncStatus, new byte[] { });
                 Stack.SendAll();
-                Stack.PrepareSendToUnit(1, 5, 0, MessageID.GetActualBatteryLevel, new byte[] { });
+                Stack.PrepareSendToUnit(2, 5, 0, MessageID.GetActualBatteryLevel, new byte[] { });
                 Stack.SendAll();
             }
         }

@@ -30,9 +30,11 @@ namespace DRARIZO.UI
 		{
 			get 
 			{
-				// Linear search by address equality; returns null when no stack matches.
-				foreach (var item in TRXStacks)
-					if (item.Address.Equals(address)) return item;
+				// Linear search by address equality; returns null when no stack matches. Locked,
+				// since the receive thread searches while the UI thread adds and removes.
+				lock (TRXStacks)
+					foreach (var item in TRXStacks)
+						if (item.Address.Equals(address)) return item;
 				return null;
 			}
 		}
@@ -45,14 +47,14 @@ namespace DRARIZO.UI
 			if (trx != null) return trx;
 
 			var trxData = new TRXStack(this, address, ThrottleIntervall);
-			TRXStacks.Add(trxData);
+			lock (TRXStacks) TRXStacks.Add(trxData);
 			return trxData;
 		}
 
 		public void RemoveTRX(TRXStack stack)
 		{
 			if (stack == null) return;
-			TRXStacks.Remove(stack);
+			lock (TRXStacks) TRXStacks.Remove(stack);
 		}
 
 		private void OnReceive(IAsyncResult ar)
@@ -63,33 +65,33 @@ namespace DRARIZO.UI
 			if (udpClient == null) return;
 			try
 			{
-				lock (udpClient)
+				// Only EndReceive holds the lock: the dispatch may wait for the UI thread, which
+				// sends under the same lock, and BeginReceive may run the next OnReceive at once.
+				byte[] data;
+				lock (udpClient) data = udpClient.EndReceive(ar, ref endPoint);
+				// Datagrams from addresses with no registered stack are dropped, but receiving
+				// continues.
+				var stack = this[endPoint.Address];
+				if (stack != null)
 				{
-					var data = udpClient.EndReceive(ar, ref endPoint);
-					// Datagrams from addresses with no registered stack are dropped, but receiving
-					// continues.
-					var stack = this[endPoint.Address];
-					if (stack != null)
+					// reset the timer
+					stack.DataReceived.Set();
+
+					// dispatch the received command
+					if (Dispatcher == null)
+						stack.DispatchMessage(data);
+					else
 					{
-						// reset the timer
-						stack.DataReceived.Set();
-
-						// dispatch the received command
-						if (Dispatcher == null)
-							stack.DispatchMessage(data);
-						else
-						{
-							var dispatchMethod = new Action<byte[]>(stack.DispatchMessage);
-							// Invoke hands the message to the dispatcher, so stack handlers can
-							// run on the UI thread.
-							Dispatcher.Invoke(dispatchMethod, new object[] { data });
-						}
+						var dispatchMethod = new Action<byte[]>(stack.DispatchMessage);
+						// Invoke hands the message to the dispatcher, so stack handlers can
+						// run on the UI thread.
+						Dispatcher.Invoke(dispatchMethod, new object[] { data });
 					}
-
-					// Receiving is re-armed only after a datagram is handled, so exactly one
-					// receive is pending at a time and a slow dispatch delays the next read.
-					udpClient.BeginReceive(OnReceive, udpClient);
 				}
+
+				// Receiving is re-armed only after a datagram is handled, so exactly one
+				// receive is pending at a time and a slow dispatch delays the next read.
+				udpClient.BeginReceive(OnReceive, udpClient);
 			}
 			catch (ObjectDisposedException) { /* ignore because the client was closed */ }
 			catch (Exception ex)
@@ -141,8 +143,9 @@ namespace DRARIZO.UI
 			}
 			catch
 			{
-				// Any send failure discards the client so the next call builds a new one; the
-				// exception still reaches the caller.
+				// Any send failure closes and discards the client, freeing its port, so the next
+				// call builds a new one; the exception still reaches the caller.
+				if (UdpClient != null) UdpClient.Close();
 				UdpClient = null;
 				throw;
 			}

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using DRARIZO.UI;
 using Xunit;
 
@@ -35,6 +36,34 @@ namespace DRARIZO.Tests
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8 }, sent.Where((f) => f.Id == MessageID.GetSlotType).Select((f) => f.Slot));
             Assert.Contains(sent, (f) => f.SubUnit == 2 && f.Slot == 6 && f.Id == MessageID.GetHMIVersion);
             Assert.Equal(new[] { 61, 62, 63, 64, 61, 62, 63, 64 }, sent.Where((f) => f.Id == MessageID.GetSyncStatus).Select((f) => f.Unit));
+            Assert.Equal(new[] { 1, 2 }, sent.Where((f) => f.Id == MessageID.GetActualBatteryLevel).Select((f) => f.SubUnit));
+        }
+
+        [Fact]
+        public void CheckConnection_GoesOnWhileAReplyWaitsForTheUIThread()
+        {
+            var stack = Unit.NewStack();
+            Unit.Responder = (f) => f.Id == MessageID.ReadyIndication ? Unit.Reply(f.SubUnit, 0, 0, MessageID.ReadyConfirmation) : null;
+
+            // as with Dispatcher.Invoke: each reply waits for the UI thread, which is still in
+            // CheckConnection, then sends the sub-units' queries while it handles the replies
+            Unit.Blocking = true;
+            var ui = Task.Run(() =>
+                {
+                    int tries = 0;
+                    while (!stack.IsConnected && tries++ < 5) stack.CheckConnection();
+                    Unit.Pump(() => stack.TRX[0].IsConnected && stack.TRX[1].IsConnected);
+                });
+            try
+            {
+                Assert.True(ui.Wait(2000));
+                Assert.True(stack.TRX[0].IsConnected && stack.TRX[1].IsConnected);
+            }
+            finally
+            {
+                Unit.Blocking = false;
+                Unit.Pump(() => ui.IsCompleted);
+            }
         }
 
         [Fact]
@@ -101,6 +130,28 @@ namespace DRARIZO.Tests
 
             Unit.Adapter.RemoveTRX(stack);
             Assert.Null(Unit.Adapter[Unit.Address]);
+        }
+
+        [Fact]
+        public void AStackThatCannotBeSentTo_LeavesTheOthersConnecting()
+        {
+            var stack = Unit.NewStack();
+            Unit.Responder = (f) => f.Id == MessageID.ReadyIndication ? Unit.Reply(f.SubUnit, 0, 0, MessageID.ReadyConfirmation) : null;
+            // an IPv6 address, added in the TRX dialog: the IPv4 socket fails to send there
+            var other = Unit.Adapter.AddTRX(IPAddress.IPv6Loopback);
+            try
+            {
+                other.CheckConnection();
+                Assert.False(other.IsConnected);
+
+                int tries = 0;
+                while (!stack.IsConnected && tries++ < 5) stack.CheckConnection();
+                Assert.True(stack.IsConnected);
+            }
+            finally
+            {
+                Unit.Adapter.RemoveTRX(other);
+            }
         }
 
         [Fact]

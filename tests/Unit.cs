@@ -34,14 +34,26 @@ namespace DRARIZO.Tests
     /// <summary>
     /// The test stands in for the unit on 127.0.0.1:50116, and joins the model as MainWindow does:
     /// one UDPAdapter whose dispatcher queues each received message for the test thread (Pump),
-    /// as Dispatcher.BeginInvoke queues it for the UI thread.
+    /// as Dispatcher.BeginInvoke queues it for the UI thread, or waits for it (Blocking).
     /// </summary>
     public static class Unit
     {
         public static readonly IPAddress Address = IPAddress.Loopback;
 
         static readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
-        public static readonly UDPAdapter Adapter = new UDPAdapter(0, (method, args) => { Queue.Add(() => method.DynamicInvoke(args)); return null; });
+        public static readonly UDPAdapter Adapter = new UDPAdapter(0, (method, args) =>
+            {
+                var done = new ManualResetEventSlim(!Blocking);
+                Queue.Add(() => { method.DynamicInvoke(args); done.Set(); });
+                done.Wait(3000);
+                return null;
+            });
+
+        /// <summary>
+        /// Set, the dispatcher waits until Pump has run the message, as Dispatcher.Invoke does
+        /// (3 s at most, so that a deadlock ends).
+        /// </summary>
+        public static volatile bool Blocking;
 
         static readonly UdpClient Client = new UdpClient(new IPEndPoint(Address, 50116));
         static readonly List<Frame> Received = new List<Frame>();
