@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Threading.Tasks;
+using System.Threading;
 using DRARIZO.UI;
 using Xunit;
 
@@ -48,21 +48,22 @@ namespace DRARIZO.Tests
             // as with Dispatcher.Invoke: each reply waits for the UI thread, which is still in
             // CheckConnection, then sends the sub-units' queries while it handles the replies
             Unit.Blocking = true;
-            var ui = Task.Run(() =>
+            var ui = new Thread(() =>
                 {
                     int tries = 0;
                     while (!stack.IsConnected && tries++ < 5) stack.CheckConnection();
                     Unit.Pump(() => stack.TRX[0].IsConnected && stack.TRX[1].IsConnected);
                 });
+            ui.Start();
             try
             {
-                Assert.True(ui.Wait(2000));
+                Assert.True(ui.Join(2000));
                 Assert.True(stack.TRX[0].IsConnected && stack.TRX[1].IsConnected);
             }
             finally
             {
                 Unit.Blocking = false;
-                Unit.Pump(() => ui.IsCompleted);
+                Unit.Pump(() => !ui.IsAlive);
             }
         }
 
