@@ -17,12 +17,9 @@ namespace DRARIZO.Tests
         public void CheckConnection_HandshakesThenEachSubUnitsFirstPacketQueriesIt()
         {
             var stack = Unit.NewStack();
-            Unit.Responder = (f) => f.Id == MessageID.ReadyIndication ? Unit.Reply(f.SubUnit, 0, 0, MessageID.ReadyConfirmation) : null;
 
-            // as MainWindow's timer does, until the unit answers within the 500 ms; each try
-            // that gets no answer in time sends one ready indication.
-            int tries = 0;
-            while (!stack.IsConnected && tries++ < 5) stack.CheckConnection();
+            // each try that gets no answer in time sends one ready indication
+            int tries = Unit.Connect(stack);
             Assert.True(stack.IsConnected);
 
             Unit.Pump(() => stack.TRX[0].IsConnected && stack.TRX[1].IsConnected);
@@ -43,15 +40,13 @@ namespace DRARIZO.Tests
         public void CheckConnection_GoesOnWhileAReplyWaitsForTheUIThread()
         {
             var stack = Unit.NewStack();
-            Unit.Responder = (f) => f.Id == MessageID.ReadyIndication ? Unit.Reply(f.SubUnit, 0, 0, MessageID.ReadyConfirmation) : null;
 
             // as with Dispatcher.Invoke: each reply waits for the UI thread, which is still in
             // CheckConnection, then sends the sub-units' queries while it handles the replies
             Unit.Blocking = true;
             var ui = new Thread(() =>
                 {
-                    int tries = 0;
-                    while (!stack.IsConnected && tries++ < 5) stack.CheckConnection();
+                    Unit.Connect(stack);
                     Unit.Pump(() => stack.TRX[0].IsConnected && stack.TRX[1].IsConnected);
                 });
             ui.Start();
@@ -137,7 +132,6 @@ namespace DRARIZO.Tests
         public void AStackThatCannotBeSentTo_LeavesTheOthersConnecting()
         {
             var stack = Unit.NewStack();
-            Unit.Responder = (f) => f.Id == MessageID.ReadyIndication ? Unit.Reply(f.SubUnit, 0, 0, MessageID.ReadyConfirmation) : null;
             // an IPv6 address, added in the TRX dialog: the IPv4 socket fails to send there
             var other = Unit.Adapter.AddTRX(IPAddress.IPv6Loopback);
             try
@@ -145,8 +139,7 @@ namespace DRARIZO.Tests
                 other.CheckConnection();
                 Assert.False(other.IsConnected);
 
-                int tries = 0;
-                while (!stack.IsConnected && tries++ < 5) stack.CheckConnection();
+                Unit.Connect(stack);
                 Assert.True(stack.IsConnected);
             }
             finally

@@ -149,6 +149,18 @@ namespace DRARIZO.Tests
         }
 
         /// <summary>
+        /// Answers each ready indication, and calls CheckConnection as MainWindow's timer does
+        /// until the unit answers within the 500 ms, 5 tries at most; returns the tries.
+        /// </summary>
+        public static int Connect(TRXStack stack)
+        {
+            Responder = (f) => f.Id == MessageID.ReadyIndication ? Reply(f.SubUnit, 0, 0, MessageID.ReadyConfirmation) : null;
+            int tries = 0;
+            while (!stack.IsConnected && tries++ < 5) stack.CheckConnection();
+            return tries;
+        }
+
+        /// <summary>
         /// Runs the queued messages until the condition holds, for 2 s at most.
         /// </summary>
         public static void Pump(Func<bool> until)
