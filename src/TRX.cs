@@ -281,12 +281,12 @@ namespace DRARIZO.UI
                     }
                 case MessageID.GetMuteStatusIndication:
                     {
-                        if (unitId != 0) Portables[unitId].Muted = (MuteStatus)(int)data[8];
+                        if (unitId != 0) Portables[unitId].Muted = (MuteStatus)data[8];
                         break;
                     }
                 case MessageID.MuteStatusIndication:
                     {
-                        if (unitId != 0) Portables[unitId].Muted = (MuteStatus)(int)data[8];
+                        if (unitId != 0) Portables[unitId].Muted = (MuteStatus)data[8];
                         break;
                     }
                 case MessageID.MuteButtonGuardIndication:
@@ -313,8 +313,7 @@ namespace DRARIZO.UI
                         if (sl != null)
                         {
                             // 24-bit little-endian value: bytes 0x01,0x02,0x03 give 0x030201.
-                            int MeteringValue = (data[10] << 16) | (data[9] << 8) | data[8];
-                            sl.MeteringValue = MeteringValue;
+                            sl.MeteringValue = (data[10] << 16) | (data[9] << 8) | data[8];
                         }
                         break;
                     }
@@ -328,7 +327,7 @@ namespace DRARIZO.UI
                             case 62: Slots[1].SyncInProgress = (data[17] == 4); break;
                             case 63: Slots[2].SyncInProgress = (data[17] == 4); break;
                             case 64: Slots[3].SyncInProgress = (data[17] == 4); break;
-                            default: if (unitId != 0) Portables[unitId].SyncStatus = (SyncStatus)(int)data[17]; break;
+                            default: if (unitId != 0) Portables[unitId].SyncStatus = (SyncStatus)data[17]; break;
                         }
                         break;
                     }
