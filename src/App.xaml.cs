@@ -53,24 +53,22 @@ namespace DRARIZO.UI
             Process.Start("http://register.example/signup");
         }
 
-        private static void GetversionOfPortable(SerialPort port, MessageID msgID1, byte slotID1)
+        private static void GetversionOfPortable(SerialPort port, MessageID msgID, byte slotID)
         {
             byte majorVersion = 0;
             byte minorVersion = 0;
-            byte slotID = slotID1;
-            MessageID msgID = msgID1;
             int payloadLength = 1;
 
             byte[] getTypeMsg = new byte[112];
             getTypeMsg[0] = 141;
             getTypeMsg[1] = 5;
-            getTypeMsg[2] = (byte)0;
+            getTypeMsg[2] = 0;
             // Payload length is little-endian across bytes 3 and 4; length 1 gives 0x01, 0x00.
             getTypeMsg[3] = (byte)payloadLength;
             getTypeMsg[4] = (byte)(payloadLength >> 8);
             // High nibble holds the major version, low nibble the slot; major 0 and slot 5 give
             // 0x05.
-            getTypeMsg[5] = (byte)(((uint)majorVersion & (uint)0x0F) << 4 | ((uint)slotID & (uint)0x0F));
+            getTypeMsg[5] = (byte)((majorVersion & 0x0F) << 4 | (slotID & 0x0F));
             getTypeMsg[6] = minorVersion;
             getTypeMsg[7] = (byte)msgID;
 
@@ -85,21 +83,21 @@ namespace DRARIZO.UI
             switch ((MessageID)read[7] )
             {
                 case MessageID.TypeofDeviceIndication:
-                    byte _deviceType = (byte)read[8];
-                    if (_deviceType == 4)
+                    byte deviceType = read[8];
+                    if (deviceType == 4)
                     {
                     }
-                    else if (_deviceType == 8)
+                    else if (deviceType == 8)
                     {
                     }
                     break;
                 case MessageID.VersionIndication:
-                    if (slotID1 == 0)
+                    if (slotID == 0)
                     {
                         // Little-endian: read[9]=0x01 and read[8]=0x02 give 0x0102, which is 258.
-                        int versionWC = (int)((int)((((int)read[9]) << 8)) | read[8]);
+                        int versionWC = read[9] << 8 | read[8];
                     }
-                    else if (slotID1 == 5)
+                    else if (slotID == 5)
                     {
                         // read[9] is shown first, so read[9]=2 and read[8]=7 give "2.7".
                         string finVersion = String.Format("{0}.{1}", read[9], read[8]); 
