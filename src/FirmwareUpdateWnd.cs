@@ -117,10 +117,10 @@ namespace DRARIZO.UI
 
             public static SlotType GetDeviceType(SerialPort port)
             {
-                byte[] frame = FirmwareUpdate.PortableStack.CreateFrameBuffer(MessageID.GetTypeofDevice, 0x05);
-                byte[] buff = FirmwareUpdate.PortableStack.SendAndReceive(port, frame, 9, 500);
+                byte[] frame = CreateFrameBuffer(MessageID.GetTypeofDevice, 0x05);
+                byte[] buff = SendAndReceive(port, frame, 9, 500);
                 // A reply must echo the expected id in byte 7. Byte 8 then gives the unit type.
-                if (buff[7] != 0x60)
+                if (buff[7] != (byte)MessageID.TypeofDeviceIndication)
                     throw new DataException();
                 switch (buff[8])
                 {
@@ -135,19 +135,19 @@ namespace DRARIZO.UI
             }
             public static Version GetDSPVersion(SerialPort port)
             {
-                byte[] frame = FirmwareUpdate.PortableStack.CreateFrameBuffer(MessageID.GetVersion, 0x05);
-                byte[] buff = FirmwareUpdate.PortableStack.SendAndReceive(port, frame, 0x0a, 500);
-                if (buff[7] != 0x3f)
+                byte[] frame = CreateFrameBuffer(MessageID.GetVersion, 0x05);
+                byte[] buff = SendAndReceive(port, frame, 10, 500);
+                if (buff[7] != (byte)MessageID.VersionIndication)
                     throw new DataException();
                 // Byte 9 is the major version and byte 8 the minor.
-                return new Version(buff[0x09], buff[8]);
+                return new Version(buff[9], buff[8]);
             }
             public static Version GetWLANVersion(SerialPort port)
             {
                 // Address 0 reaches the wireless part, where the DSP queries use address 5.
-                byte[] frame = FirmwareUpdate.PortableStack.CreateFrameBuffer(MessageID.GetVersion, 0x0);
-                byte[] buff = FirmwareUpdate.PortableStack.SendAndReceive(port, frame, 0x0a, 500);
-                if (buff[7] != 0x3f)
+                byte[] frame = CreateFrameBuffer(MessageID.GetVersion, 0);
+                byte[] buff = SendAndReceive(port, frame, 10, 500);
+                if (buff[7] != (byte)MessageID.VersionIndication)
                     throw new DataException();
                 // The version is a 16-bit little-endian number in hundredths. For example bytes
                 // 0x48, 0x06 give 1608, which is version 16.8.
@@ -166,9 +166,9 @@ namespace DRARIZO.UI
                 // -1.
                 Int16 fragmentNumber = BitConverter.ToInt16(data, 0);
 
-                byte[] frame = FirmwareUpdate.PortableStack.CreateFrameBuffer(MessageID.DownloadFirmware, destination, data);
-                byte[] buff = FirmwareUpdate.PortableStack.SendAndReceive(port, frame, 0x0a, 5000);
-                if (buff[7] != 0x5c)
+                byte[] frame = CreateFrameBuffer(MessageID.DownloadFirmware, destination, data);
+                byte[] buff = SendAndReceive(port, frame, 10, 5000);
+                if (buff[7] != (byte)MessageID.DownloadFirmwareResponse)
                     return false;
                 else
                 {
@@ -176,16 +176,16 @@ namespace DRARIZO.UI
                     // The acknowledgement is read unsigned. 65535 is widened to -1 so that it
                     // matches the last fragment's number.
                     if (ackFragmentNumber == 65535)
-                        ackFragmentNumber = 65535 | -65536;
+                        ackFragmentNumber = -1;
                     return fragmentNumber == ackFragmentNumber;
                 }
             }
             public static void FlashDSPFW(SerialPort port)
             {
-                byte[] frame = FirmwareUpdate.PortableStack.CreateFrameBuffer(MessageID.DSPFirmwareWritetoFlash, 0x05);
+                byte[] frame = CreateFrameBuffer(MessageID.DSPFirmwareWritetoFlash, 0x05);
                 // Writing to flash gets a 15 s timeout, compared with 5 s for a fragment.
-                byte[] buff = FirmwareUpdate.PortableStack.SendAndReceive(port, frame, 8, 15000);
-                if (buff[7] != 0x5e)
+                byte[] buff = SendAndReceive(port, frame, 8, 15000);
+                if (buff[7] != (byte)MessageID.DSPFirmwareWriteComplete)
                     throw new InvalidOperationException();
             }
 
@@ -209,7 +209,7 @@ namespace DRARIZO.UI
                 // If fewer bytes arrive in time, the tail of the buffer stays zero. The callers'
                 // check of byte 7 then rejects the reply.
                 byte[] buff = new byte[bytesToRead];
-                var r = port.Read(buff, 0, Math.Min(port.BytesToRead, bytesToRead));
+                port.Read(buff, 0, Math.Min(port.BytesToRead, bytesToRead));
                 return buff;
             }
 
@@ -222,7 +222,6 @@ namespace DRARIZO.UI
             {
                 byte flags = 0;
                 byte subId = 0;
-                byte address = slot;
                 // Without a payload the message is 1 byte and the total is 5. A full firmware
                 // fragment of 104 bytes gives 105 and 109.
                 int message_length = payload == null ? 1 : payload.Length + 1;
@@ -236,7 +235,7 @@ namespace DRARIZO.UI
                 BitConverter.GetBytes((Int16)message_length).CopyTo(buff, 3);
                 // Flags go in the high nibble and the address in the low nibble, so slot 0x05
                 // gives 0x05.
-                buff[5] = (byte)((flags & 0x0f) << 4 | address & 0x0f);
+                buff[5] = (byte)((flags & 0x0f) << 4 | slot & 0x0f);
                 buff[6] = subId;
                 buff[7] = (byte)msg;
                 if (payload != null)
@@ -508,7 +507,7 @@ namespace DRARIZO.UI
                         port.Open();
                         if (dsp.Data != null && p.CanUpdateDSP)
                         {
-                            DownloadFWToPortable(p, dsp.Data, 05);
+                            DownloadFWToPortable(p, dsp.Data, 5);
                             lblStatus.Text = string.Format("Write DSP of Portable {0} to Flash", p.Name);
                             DoEvents();
                             // DSP firmware must be committed to flash after the download and
@@ -592,7 +591,7 @@ namespace DRARIZO.UI
         /// </summary>
         void DownloadFWToPortable(PortableStack portable, byte[] firmware, byte destination)
         {
-            if (destination == 05)
+            if (destination == 5)
                 lblStatus.Text = string.Format("Downloading DSP Firmware to Portable {0}", portable.Name);
             else if (destination == 0)
                 lblStatus.Text = string.Format("Downloading WLAN Firmware to Portable {0}", portable.Name);
@@ -607,7 +606,7 @@ namespace DRARIZO.UI
 
             while (bytesSend < firmware.Length)
             {
-                int fragmentLength = Math.Min(0x64, firmware.Length - bytesSend);
+                int fragmentLength = Math.Min(100, firmware.Length - bytesSend);
                 byte[] buff = new byte[fragmentLength + 4];
                 bool lastFragment = bytesSend + fragmentLength == firmware.Length;
                 if (lastFragment)
