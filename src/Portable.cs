@@ -12,7 +12,7 @@ namespace DRARIZO.UI
     {
         /// <summary>
         /// Static, so it applies to every portable. When true, each new association also requests
-        /// DataCommunication.
+        /// the portable's version.
         /// </summary>
         public static bool DebugView = false;
 
@@ -76,7 +76,7 @@ namespace DRARIZO.UI
                 OnPropertyChanged("SyncStatus");
 
                 // Order matters: the slot type is adopted first, because _Type then selects where
-                // the level request goes and whether TX info is fetched. The protocol version is
+                // the quality request goes and whether TX info is fetched. The battery level is
                 // queried before anything else.
                 if (_SyncStatus == DRARIZO.UI.SyncStatus.Associated)
                 {
@@ -85,7 +85,6 @@ namespace DRARIZO.UI
                     // the portable takes over the current type of its slot
                     Type = Slot.Type;
                     
-                    // before we set anything let's make sure the portables are of the same version or it can be dangerous
                     Stack.PrepareSendToUnit(this, MessageID.GetBatteryLevel /*2*/, new byte[0]);
                     Stack.SendAll();
                     
@@ -103,7 +102,7 @@ namespace DRARIZO.UI
                         Stack.SendAll();
                     }
 
-                    // Get gain for both RX & TX
+                    // Get mute guard for both RX & TX
                     Stack.PrepareSendToUnit(this, MessageID.GetMuteButtonGuardStatus /*142*/, new byte[0]);
                     Stack.SendAll();
 
