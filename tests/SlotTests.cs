@@ -5,7 +5,7 @@ using Xunit;
 namespace DRARIZO.Tests
 {
     /// <summary>
-    /// The jobs of SlotCtrl's menus, through Slot and Portable, and the rules they rest on.
+    /// What SlotCtrl's menus do, through Slot and Portable, and the rules they rest on.
     /// </summary>
     public class SlotTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace DRARIZO.Tests
 {
     /// <summary>
-    /// The stack's jobs: connect, indications, add / remove, IP address, refresh and factory
+    /// What the stack does: connect, indications, add / remove, IP address, refresh and factory
     /// reset, and CreateMessage's framing.
     /// </summary>
     public class StackTests
